@@ -86,18 +86,18 @@ namespace DllRtspServerMan
 
                 UInt16 _nSeqNum;
 
-                if (frame.nMediaType == MEDIA_TYPE.VIDEOFRAME)
+                if (frame.nMediaType == MEDIA_TYPE.VIDEO)
                 {
                     if (!m_dicSequenceNumberVideo.ContainsKey(MedObj.m_nMulticastPort))
                         m_dicSequenceNumberVideo[MedObj.m_nMulticastPort] = 1;
 
                     _nSeqNum = m_dicSequenceNumberVideo[MedObj.m_nMulticastPort];
 
-                    if (frame.m_nCodecType == CODEC_TYPE.H264)
+                    if (frame.m_nCodecType == CODEC_TYPE.CODEC_H264)
                     {
                         lstByte = RtpH264Standard.GetH264(MedObj, ref _nSeqNum);
                     }
-                    else if (frame.m_nCodecType == CODEC_TYPE.MJPEG)
+                    else if (frame.m_nCodecType == CODEC_TYPE.CODEC_JPEG)
                     {
                         lstByte = RtpMJpegStandard.GetMJPEG(MedObj, ref _nSeqNum);
                     }

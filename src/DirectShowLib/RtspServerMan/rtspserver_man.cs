@@ -73,7 +73,7 @@ namespace DllRtspServerMan
         {
             REQ_TYPE _ReqType = ReqObj.m_nCommand;
 
-            if (_ReqType == REQ_TYPE.OPT_MEDIASTREAM)
+            if (_ReqType == REQ_TYPE.MEDIA_OPEN)
                 return Req_MediaOpen(ReqObj);
             
             return RequestEx(ref ReqObj);
@@ -110,7 +110,7 @@ namespace DllRtspServerMan
         public override int OnResponse(CommonLib.RequestObj ResObj)
         {            
             REQ_TYPE _ReqType = ResObj.m_nCommand;
-            if (_ReqType == REQ_TYPE.OPT_MEDIASTREAM)
+            if (_ReqType == REQ_TYPE.MEDIA_OPEN)
                 return Res_MediaOpen(ResObj);
             
             return OnResponseEx(ResObj);
@@ -158,7 +158,7 @@ namespace DllRtspServerMan
         private int Req_MediaOpen(CommonLib.RequestObj ReqObj)
         {
             CommonLib.Control.MediaReq _Req = (CommonLib.Control.MediaReq)ReqObj.m_lstData[0];
-            if (_Req.m_nPtclType == CommonLib.MEDIA_PROTOCOL_TYPE.PTC_RTP)
+            if (_Req.m_nPtclType == CommonLib.MEDIA_PROTOCOL_TYPE.TCP)
             {
                 RtspSession _Sess = GetRtspSession(ReqObj.m_nSessID);
                 if (_Sess == null)
@@ -167,7 +167,7 @@ namespace DllRtspServerMan
                 // set callback object - on media handler         
                 _Req.D_OnMedia = _Sess.GetDeleOnMedia();
             }
-            else if (_Req.m_nPtclType == CommonLib.MEDIA_PROTOCOL_TYPE.PTC_RTPUDP)
+            else if (_Req.m_nPtclType == CommonLib.MEDIA_PROTOCOL_TYPE.UDP)
             {
                 RtspSession _Sess = GetRtspSession(ReqObj.m_nSessID);
                 if (_Sess == null)

@@ -55,10 +55,10 @@ namespace DllRtspServerMan
         static RtspSession()
         {
             string curPath = Assembly.GetExecutingAssembly().Location;
-            string path = curPath.Remove(curPath.LastIndexOf(@"\"));
+            string path = Path.GetDirectoryName(curPath);
             try
             {
-                string hdImagePath = path + @"\image\HD_MSG.jpg";
+                string hdImagePath = Path.Combine(path, "image", "HD_MSG.jpg");
                 FileStream _FileStream = new FileStream(hdImagePath, FileMode.Open);
                 BinaryReader _BinaryReader = new BinaryReader(_FileStream);
                 hdImageArray = _BinaryReader.ReadBytes((int)_FileStream.Length);
@@ -71,7 +71,7 @@ namespace DllRtspServerMan
             }
             try
             {
-                string endFrameImagePath = path + @"\image\EndFrame_MSG.jpg";
+                string endFrameImagePath = Path.Combine(path, "image", "EndFrame_MSG.jpg");
                 FileStream _FileStream = new FileStream(endFrameImagePath, FileMode.Open);
                 BinaryReader _BinaryReader = new BinaryReader(_FileStream);
                 endFrameImageArray = _BinaryReader.ReadBytes((int)_FileStream.Length);
@@ -84,7 +84,7 @@ namespace DllRtspServerMan
             }
             try
             {
-                string notSupportCodecImagePath = path + @"\image\NotSupportCodec_MSG.jpg";
+                string notSupportCodecImagePath = Path.Combine(path, "image", "NotSupportCodec_MSG.jpg");
                 FileStream _FileStream = new FileStream(notSupportCodecImagePath, FileMode.Open);
                 BinaryReader _BinaryReader = new BinaryReader(_FileStream);
                 notSupportCodecImageArray = _BinaryReader.ReadBytes((int)_FileStream.Length);
