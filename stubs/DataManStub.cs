@@ -272,7 +272,7 @@ namespace GatewayHost
 
         void Send(Media _Media, BaseFrame Frame)
         {
-            MediaObj _MedObj = new MediaObj { m_nSessID = _Media.m_nSessID, m_nMediaID = _Media.m_Req.m_nMediaID, m_nStreamType = _Media.m_Req.m_nStreamType };
+            MediaObj _MedObj = new MediaObj { m_nSessID = _Media.m_nSessID, m_nMediaID = _Media.m_Req.m_nMediaID, m_nStreamType = _Media.m_Req.m_nStreamType, m_nMulticastPort = _Media.m_Req.m_nMulticastPort };
             _MedObj.m_lstFrame.Add(Frame);
             if (_Media.m_Req.D_OnMedia != null)
                 _Media.m_Req.D_OnMedia(_MedObj);

@@ -22,7 +22,7 @@ ffmpeg $C -f lavfi -i testsrc=size=320x240:rate=10:duration=2 -c:v libx265 -pix_
 # MJPEG: concatenated baseline JPEGs, 320x240, 10 fps, 2 s. SMPTE bars with a white block moving
 # 16 px per frame (testsrc is ~100 KB even at q 10, this stays under 60 KB)
 ffmpeg $C -f lavfi -i "smptebars=size=320x240:rate=10:duration=2[b];color=c=white:size=16x48:rate=10[w];[b][w]overlay=x='n*16':y=96:shortest=1" \
-  -c:v mjpeg -pix_fmt yuvj420p -q:v 10 \
+  -c:v mjpeg -huffman default -pix_fmt yuvj420p -q:v 10 \
   -bitexact -map_metadata -1 -f mjpeg $M/mjpeg.mjpeg
 
 # G.711 mu-law WAV, 8 kHz mono, 2 s of 440 Hz
@@ -35,9 +35,9 @@ ffmpeg $C -f lavfi -i sine=frequency=1000:sample_rate=8000:duration=2 -ac 1 -ar 
 
 # Placeholder images: blank 320x240 baseline JPEGs, different gray levels
 mkdir -p $I
-ffmpeg $C -f lavfi -i color=c=0x202020:size=320x240 -frames:v 1 -c:v mjpeg -pix_fmt yuvj420p -q:v 31 \
+ffmpeg $C -f lavfi -i color=c=0x202020:size=320x240 -frames:v 1 -c:v mjpeg -huffman default -pix_fmt yuvj420p -q:v 31 \
   -bitexact -map_metadata -1 -f image2 $I/HD_MSG.jpg
-ffmpeg $C -f lavfi -i color=c=0x000000:size=320x240 -frames:v 1 -c:v mjpeg -pix_fmt yuvj420p -q:v 31 \
+ffmpeg $C -f lavfi -i color=c=0x000000:size=320x240 -frames:v 1 -c:v mjpeg -huffman default -pix_fmt yuvj420p -q:v 31 \
   -bitexact -map_metadata -1 -f image2 $I/EndFrame_MSG.jpg
-ffmpeg $C -f lavfi -i color=c=0x808080:size=320x240 -frames:v 1 -c:v mjpeg -pix_fmt yuvj420p -q:v 31 \
+ffmpeg $C -f lavfi -i color=c=0x808080:size=320x240 -frames:v 1 -c:v mjpeg -huffman default -pix_fmt yuvj420p -q:v 31 \
   -bitexact -map_metadata -1 -f image2 $I/NotSupportCodec_MSG.jpg

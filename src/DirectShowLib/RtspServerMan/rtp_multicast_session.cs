@@ -78,7 +78,7 @@ namespace DllRtspServerMan
         {
             try
             {
-                EndPoint ep = new IPEndPoint(IPAddress.Parse("230.0.0.1"), 1001);
+                EndPoint ep = new IPEndPoint(IPAddress.Parse(m_strMulticastIP), MedObj.m_nMulticastPort);
 
                 BaseFrame frame = MedObj.m_lstFrame[0];
 

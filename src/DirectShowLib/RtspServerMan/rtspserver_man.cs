@@ -177,6 +177,10 @@ namespace DllRtspServerMan
             }
             else if (_Req.m_nPtclType == MEDIA_PROTOCOL_TYPE.PTC_RTPMULTICAST)
             {
+                RtspSession _Rtsp = GetRtspSession(ReqObj.m_nSessID);
+                if (_Rtsp != null && _Rtsp.nSessType != STREAM_TYPE.PLAYBACK && GetRtpMulticastSession(ReqObj.m_nSessID, _Req.m_nStreamType) == null)
+                    m_ServerMan.AddSession(new RtpMulticastSession() { nSessType = _Req.m_nStreamType }, ReqObj.m_nSessID);
+
                 RtpMulticastSession _Sess = GetRtpMulticastSession(ReqObj.m_nSessID, _Req.m_nStreamType);
                 if (_Sess == null)
                 {

@@ -22,6 +22,7 @@ namespace CommonLib.Control
         public MEDIA_PROTOCOL_TYPE m_nPtclType;
         public TRANSCODER_PROFILE_TYPE m_nTranscoderProfile;
         public bool m_bPause;
+        public ushort m_nMulticastPort;
         public DeleOnMedia D_OnMedia;
         public List<TimeInfo> m_lstTime = new List<TimeInfo>();
     }

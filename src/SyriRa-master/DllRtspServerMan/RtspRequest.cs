@@ -26,6 +26,7 @@ namespace DllRtspServerMan
         public uint profile;
         public int trackID;
         public bool m_bRTPOnTcp;
+        public bool m_bMulticast;
         public int m_nClientRtpPort;
         public int m_nClientRtcpPort;
 
@@ -93,6 +94,7 @@ namespace DllRtspServerMan
                     break;
                 case "transport":
                     m_bRTPOnTcp = value.ToUpperInvariant().Contains("/TCP");
+                    m_bMulticast = value.Contains(";multicast");
                     Match ports = Regex.Match(value, @"client_port=(\d+)-(\d+)");
                     if (ports.Success)
                     {

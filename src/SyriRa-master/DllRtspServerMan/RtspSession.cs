@@ -122,6 +122,7 @@ namespace DllRtspServerMan
         int m_nClientAudioRtpPort;
         int m_nClientAudioRtcpPort;
         bool m_bRTPOnTcp = false;
+        bool m_bMulticast = false;
         Dictionary<ushort, ushort> m_dicSequenceNumber = new Dictionary<ushort, ushort>();
 
         bool m_bGetAuthority = false;
@@ -515,6 +516,13 @@ namespace DllRtspServerMan
                     + System.Convert.ToString(System.Convert.ToInt32(rtspRequest.m_lstPrefix[rtspRequest.m_lstPrefix.Count - 1])) + "-" + 
                     System.Convert.ToString(System.Convert.ToInt32(rtspRequest.m_lstPrefix[rtspRequest.m_lstPrefix.Count - 1]) + 1) + "\r\n\r\n";
             }
+            else if (rtspRequest.m_bMulticast)
+            {
+                rtspRequest.m_nClientRtpPort = m_nRtpPort + rtspRequest.trackID;
+                rtspRequest.m_nClientRtcpPort = rtspRequest.m_nClientRtpPort + 1;
+                rtspRequest.m_sReply += "Transport: RTP/AVP;multicast;destination=" + SystemConfig.GetValue("MulticastIP", "224.0.0.1")
+                        + ";port=" + rtspRequest.m_nClientRtpPort + "-" + rtspRequest.m_nClientRtcpPort + ";ttl=2\r\n\r\n";
+            }
             else
             {
                 rtspRequest.m_sReply += "Transport: RTP/AVP;unicast" + ";client_port="
@@ -544,6 +552,7 @@ namespace DllRtspServerMan
             }
 
             m_bRTPOnTcp = rtspRequest.m_bRTPOnTcp;
+            m_bMulticast = rtspRequest.m_bMulticast;
             ReqPassObj.m_lstData.Add(rtspRequest);
             this.OnResponseEx(ReqPassObj);
         }
@@ -1438,6 +1447,11 @@ namespace DllRtspServerMan
             if (m_bRTPOnTcp)
             {
                 medReq.m_nPtclType = MEDIA_PROTOCOL_TYPE.TCP;
+            }
+            else if (m_bMulticast)
+            {
+                medReq.m_nPtclType = MEDIA_PROTOCOL_TYPE.PTC_RTPMULTICAST;
+                medReq.m_nMulticastPort = (ushort)m_nClientVideoRtpPort;
             }
             else
             {
