@@ -65,7 +65,7 @@ namespace GatewayHost
 
         public Dictionary<string, string> m_dicUser = new Dictionary<string, string>();
         public Dictionary<Guid, CameraData> m_dicCamera = new Dictionary<Guid, CameraData>();
-        public List<MediaCtrl> m_lstMediaCtrl = new List<MediaCtrl>();
+        public List<RequestObj> m_lstRequest = new List<RequestObj>();
         Dictionary<uint, Media> m_dicMedia = new Dictionary<uint, Media>();
         string m_strMediaPath;
         int m_nLastMediaID = 0;
@@ -118,6 +118,8 @@ namespace GatewayHost
         public override int Request(ref RequestObj ReqObj)
         {
             object _Data = ReqObj.m_lstData.Count > 0 ? ReqObj.m_lstData[0] : null;
+            lock (m_lstRequest)
+                m_lstRequest.Add(ReqObj);
             CameraData _Cam;
             switch (ReqObj.m_nCommand)
             {
@@ -218,8 +220,6 @@ namespace GatewayHost
 
         void MediaPass(MediaCtrl Ctrl)
         {
-            lock (m_lstMediaCtrl)
-                m_lstMediaCtrl.Add(Ctrl);
             Media _Media;
             lock (m_dicMedia)
                 if (!m_dicMedia.TryGetValue(Ctrl.m_nMediaID, out _Media))
