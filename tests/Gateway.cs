@@ -57,11 +57,21 @@ namespace DllRtspServerMan.Tests
         public string m_strPassword = "admin1234";
 
         public RtspClient()
+            : this(Connect())
         {
-            _ = Gateway.ServerMan;
-            m_Client = new TcpClient("127.0.0.1", Gateway.PORT);
+        }
+
+        public RtspClient(TcpClient client)
+        {
+            m_Client = client;
             m_Client.ReceiveTimeout = 5000;
             m_Stream = m_Client.GetStream();
+        }
+
+        static TcpClient Connect()
+        {
+            _ = Gateway.ServerMan;
+            return new TcpClient("127.0.0.1", Gateway.PORT);
         }
 
         public void SendRaw(string strText)

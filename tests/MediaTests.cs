@@ -71,30 +71,15 @@ namespace DllRtspServerMan.Tests
 
         static int Port(UdpClient u) => ((IPEndPoint)u.Client.LocalEndPoint).Port;
 
-        // an RtspSession on a local TCP connection; s is the client end
-        static RtspSession Direct(out NetworkStream s)
+        // an RtspSession on a local TCP connection; c is the client end
+        static RtspSession Direct(out RtspClient c)
         {
             TcpListener l = new(IPAddress.Loopback, 0);
             l.Start();
-            TcpClient c = new() { ReceiveTimeout = 3000 };
-            c.Connect((IPEndPoint)l.LocalEndpoint);
-            s = c.GetStream();
+            c = new RtspClient(new TcpClient("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port));
             RtspSession ses = new((ref RequestObj r) => 0, l.AcceptSocket()) { m_bConnected = true };
             l.Stop();
             return ses;
-        }
-
-        // next interleaved packet: channel, RTP packet
-        static byte[] Next(Stream s)
-        {
-            int b;
-            while ((b = s.ReadByte()) != 0x24)
-                Assert.True(b >= 0);
-            byte[] h = new byte[3];
-            s.ReadExactly(h);
-            byte[] p = new byte[(h[1] << 8) | h[2]];
-            s.ReadExactly(p);
-            return h[..1].Concat(p).ToArray();
         }
 
         // ITU-T G.711 mu-law
@@ -161,10 +146,10 @@ namespace DllRtspServerMan.Tests
         [Fact]
         public void UnsupportedVideoCodec_SendsNotSupportCodecJpeg()
         {
-            RtspSession ses = Direct(out NetworkStream s);
-            using IDisposable d = s;
+            RtspSession ses = Direct(out RtspClient c);
+            using IDisposable d = c;
             ses.OnMedia(Obj(new VideoFrame { m_nCodecType = CODEC_NONE, m_btFrame = new byte[9] }));
-            byte[] p = Next(s);
+            byte[] p = c.ReadPacket();
             // channel, PT, RFC 2435 width/8, height/8 of the 320x240 image
             Assert.Equal(new[] { 0, 26, 40, 30 }, new[] { p[0], p[2] & 0x7F, p[19], p[20] });
             ses.Close();
@@ -173,18 +158,17 @@ namespace DllRtspServerMan.Tests
         [Fact]
         public void Transcode_UndecodableAacDoesNotStopStream_PcmSentAsMuLaw()
         {
-            RtspSession ses = Direct(out NetworkStream s);
-            using IDisposable d = s;
+            RtspSession ses = Direct(out RtspClient c);
+            using IDisposable d = c;
             byte[] req = Encoding.UTF8.GetBytes("SETUP rtsp://127.0.0.1:14513/" + Gateway.CAM_PCM + "/1/6 RTSP/1.0\r\nCSeq: 1\r\nTransport: RTP/AVP/TCP;unicast;interleaved=6-7\r\n"
                 + "Authorization: Digest username=\"admin\", uri=\"x\", response=\"y\"\r\n\r\n");
             ses.OnReceived(new RecvPacket { Buffer = req, RecvLength = req.Length });
-            byte[] reply = new byte[500];
-            Assert.StartsWith("RTSP/1.0 200 OK", Encoding.ASCII.GetString(reply, 0, s.Read(reply)));
+            Assert.StartsWith("RTSP/1.0 200 OK", c.ReadReply());
             Assert.Equal(0, ses.OnMedia(Obj(new AudioFrame { m_nCodecType = CODEC_AAC, m_btFrame = new byte[100] })));
-            Next(s);
+            c.ReadPacket();
             byte[] pcm = MediaFile.LoadAudio(Path.Combine(Dir, "pcm.wav"))[0].m_btFrame;
             Assert.Equal(0, ses.OnMedia(Obj(new AudioFrame { m_nCodecType = CODEC_PCM, m_btFrame = pcm.ToArray() })));
-            byte[] p = Next(s);
+            byte[] p = c.ReadPacket();
             Assert.Equal(new[] { 6, 0 }, new[] { p[0], p[2] & 0x7F });
             Assert.Equal(Enumerable.Range(0, 160).Select(i => MuLaw((short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)))).ToArray(), p[13..]);
             ses.Close();
