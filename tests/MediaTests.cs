@@ -239,5 +239,24 @@ namespace DllRtspServerMan.Tests
             req.m_lstData.Add(new MediaReq { m_nPtclType = MEDIA_PROTOCOL_TYPE.PTC_RTPMULTICAST, m_nStreamType = STREAM_TYPE.VIDEO_AUDIO });
             Assert.Equal((int)RES_CODE.ERR_NOTCONNECT, Gateway.ServerMan.Request(ref req));
         }
+
+        [Fact]
+        public void MulticastPlayback_OpenAnswerWithDevice_Handled()
+        {
+            RtspSession ses = Direct(out RtspClient c);
+            using IDisposable d = c;
+            string u = Gateway.Url(Gateway.CAM, "1/Playback");
+            foreach (string s in new[] { "DESCRIBE " + u, "SETUP " + u + "/2", "PLAY " + u })
+            {
+                byte[] req = Encoding.UTF8.GetBytes(s + " RTSP/1.0\r\nCSeq: 1\r\nTransport: RTP/AVP;multicast\r\nRange: clock=20260101T100000Z-20260101T100100Z\r\n"
+                    + "Authorization: Digest username=\"admin\", uri=\"x\", response=\"y\"\r\n\r\n");
+                ses.OnReceived(new RecvPacket { Buffer = req, RecvLength = req.Length });
+            }
+            RequestObj res = new(REQ_TYPE.MEDIA_OPEN) { m_nResCode = RES_CODE.SUCCESS };
+            res.m_lstData.Add(new MediaReq { m_nStreamType = STREAM_TYPE.PLAYBACK, m_lstTime = { new MediaReq.TimeInfo() } });
+            res.m_lstData.Add(new CommonLib.BaseComponent(Guid.Empty));
+            Assert.Equal(0, ses.OnResponse(res));
+            ses.Close();
+        }
     }
 }

@@ -1661,7 +1661,7 @@ namespace DllRtspServerMan
                         }
                     }
 
-                    if (!m_bRTPOnTcp && m_bSendRectime && deviceObj != null)
+                    if (!m_bRTPOnTcp && !m_bMulticast && m_bSendRectime && deviceObj != null)
                     {
                         m_RtpUdpSession.SetPlaybackInfo(deviceObj.m_TimeZone, rtspReq.m_tEndTime);
                     }
