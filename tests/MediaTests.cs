@@ -82,6 +82,13 @@ namespace DllRtspServerMan.Tests
             return ses;
         }
 
+        // an authorized request straight into a Direct session (its D_Request answers 0)
+        static void Receive(RtspSession ses, string strLine, string strHeaders)
+        {
+            byte[] req = Encoding.UTF8.GetBytes(strLine + " RTSP/1.0\r\nCSeq: 1\r\n" + strHeaders + "Authorization: Digest username=\"admin\", uri=\"x\", response=\"y\"\r\n\r\n");
+            ses.OnReceived(new RecvPacket { Buffer = req, RecvLength = req.Length });
+        }
+
         // ITU-T G.711 mu-law
         static byte MuLaw(int s)
         {
@@ -160,9 +167,7 @@ namespace DllRtspServerMan.Tests
         {
             RtspSession ses = Direct(out RtspClient c);
             using IDisposable d = c;
-            byte[] req = Encoding.UTF8.GetBytes("SETUP rtsp://127.0.0.1:14513/" + Gateway.CAM_PCM + "/1/6 RTSP/1.0\r\nCSeq: 1\r\nTransport: RTP/AVP/TCP;unicast;interleaved=6-7\r\n"
-                + "Authorization: Digest username=\"admin\", uri=\"x\", response=\"y\"\r\n\r\n");
-            ses.OnReceived(new RecvPacket { Buffer = req, RecvLength = req.Length });
+            Receive(ses, "SETUP " + Gateway.Url(Gateway.CAM_PCM, "1/6"), "Transport: RTP/AVP/TCP;unicast;interleaved=6-7\r\n");
             Assert.StartsWith("RTSP/1.0 200 OK", c.ReadReply());
             Assert.Equal(0, ses.OnMedia(Obj(new AudioFrame { m_nCodecType = CODEC_AAC, m_btFrame = new byte[100] })));
             c.ReadPacket();
@@ -247,14 +252,10 @@ namespace DllRtspServerMan.Tests
             using IDisposable d = c;
             string u = Gateway.Url(Gateway.CAM, "1/Playback");
             foreach (string s in new[] { "DESCRIBE " + u, "SETUP " + u + "/2", "PLAY " + u })
-            {
-                byte[] req = Encoding.UTF8.GetBytes(s + " RTSP/1.0\r\nCSeq: 1\r\nTransport: RTP/AVP;multicast\r\nRange: clock=20260101T100000Z-20260101T100100Z\r\n"
-                    + "Authorization: Digest username=\"admin\", uri=\"x\", response=\"y\"\r\n\r\n");
-                ses.OnReceived(new RecvPacket { Buffer = req, RecvLength = req.Length });
-            }
+                Receive(ses, s, "Transport: RTP/AVP;multicast\r\nRange: clock=20260101T100000Z-20260101T100100Z\r\n");
             RequestObj res = new(REQ_TYPE.MEDIA_OPEN) { m_nResCode = RES_CODE.SUCCESS };
             res.m_lstData.Add(new MediaReq { m_nStreamType = STREAM_TYPE.PLAYBACK, m_lstTime = { new MediaReq.TimeInfo() } });
-            res.m_lstData.Add(new CommonLib.BaseComponent(Guid.Empty));
+            res.m_lstData.Add(new BaseComponent(Guid.Empty));
             Assert.Equal(0, ses.OnResponse(res));
             ses.Close();
         }
