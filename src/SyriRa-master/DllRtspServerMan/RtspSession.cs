@@ -227,7 +227,7 @@ namespace DllRtspServerMan
 
             if(!rtspRequest.validRequest)
             {
-                ReplayError(rtspRequest, 404, "Not Found");
+                ReplyError(rtspRequest, 404, "Not Found");
                 return;
             }
 
@@ -235,7 +235,7 @@ namespace DllRtspServerMan
             {
                 if (!rtspRequest.authInfo || !GetAuthority(rtspRequest))
                 {
-                    ReplayError(rtspRequest, 401, "Unauthorized");
+                    ReplyError(rtspRequest, 401, "Unauthorized");
                     if(rtspRequest.m_sCommand == "PLAY")
                     {
                         Req_MediaClose();
@@ -248,7 +248,7 @@ namespace DllRtspServerMan
             {
                 if (!rtspRequest.authInfo || !GetAuthority(rtspRequest))
                 {
-                    ReplayError(rtspRequest, 401, "Unauthorized");
+                    ReplyError(rtspRequest, 401, "Unauthorized");
                     if (rtspRequest.m_sCommand == "PLAY")
                     {
                         Req_MediaClose();
@@ -260,12 +260,12 @@ namespace DllRtspServerMan
             switch (rtspRequest.m_sCommand)
             {
                 case "OPTIONS":
-                    ReplayOption(rtspRequest);
+                    ReplyOption(rtspRequest);
                     break;
                 case "DESCRIBE":
                     if(isValidUrl(rtspRequest) != 0)
                     {
-                        ReplayError(rtspRequest, 404, "Not Found");
+                        ReplyError(rtspRequest, 404, "Not Found");
                         return;
                     }
                     CamUuid = rtspRequest.cameraUID;
@@ -288,11 +288,11 @@ namespace DllRtspServerMan
 
                         VideoProfileInfo videoinfo = camera.GetVideoProfileInfo(rtspRequest.profile);
 
-                        ReplayDescribe(rtspRequest, camera, videoinfo);
+                        ReplyDescribe(rtspRequest, camera, videoinfo);
                     }
                     break;
                 case "SETUP":
-                    ReplaySetup(rtspRequest);
+                    ReplySetup(rtspRequest);
                     break;
                 case "PLAY":
                     if(bPlayback)
@@ -304,7 +304,7 @@ namespace DllRtspServerMan
                     {
                         if(nMediaID > 0)
                         {
-                            ReplayPlay(rtspRequest);
+                            ReplyPlay(rtspRequest);
                             Req_MediaControl(rtspRequest);
                             rtspReq = rtspRequest;
                         }
@@ -322,14 +322,14 @@ namespace DllRtspServerMan
                     
                     break;
                 case "GET_PARAMETER":
-                    ReplayGetParameter(rtspRequest);
+                    ReplyGetParameter(rtspRequest);
                     break;
                 case "TEARDOWN":
                     break;
             }
         }
 
-        public void ReplayError(RtspRequest rtspRequest, int errCode, string errName)
+        public void ReplyError(RtspRequest rtspRequest, int errCode, string errName)
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -350,7 +350,7 @@ namespace DllRtspServerMan
         }
 
 
-        public void ReplayOption(RtspRequest rtspRequest)
+        public void ReplyOption(RtspRequest rtspRequest)
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -364,7 +364,7 @@ namespace DllRtspServerMan
             this.OnResponseEx(ReqPassObj);
         }
 
-        public void ReplayDescribe(RtspRequest rtspRequest, Camera camChannel, VideoProfileInfo videoProfileInfo)
+        public void ReplyDescribe(RtspRequest rtspRequest, Camera camChannel, VideoProfileInfo videoProfileInfo)
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -502,7 +502,7 @@ namespace DllRtspServerMan
 
 
 
-        public void ReplaySetup(RtspRequest rtspRequest)
+        public void ReplySetup(RtspRequest rtspRequest)
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -558,7 +558,7 @@ namespace DllRtspServerMan
         }
 
 
-        public void ReplayGetParameter(RtspRequest rtspRequest)
+        public void ReplyGetParameter(RtspRequest rtspRequest)
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -572,7 +572,7 @@ namespace DllRtspServerMan
             this.OnResponseEx(ReqPassObj);
         }
 
-        public void ReplayPlay(RtspRequest rtspRequest, int errCode = 200, string errName = "OK")
+        public void ReplyPlay(RtspRequest rtspRequest, int errCode = 200, string errName = "OK")
         {
             RequestObj ReqPassObj = new RequestObj();
             string strDate;
@@ -1614,11 +1614,11 @@ namespace DllRtspServerMan
                     {
                         if (ResObj.m_nParam == 0 || ResObj.m_nParam == 255)
                         {
-                            this.ReplayPlay(rtspReq, 200, "OK");
+                            this.ReplyPlay(rtspReq, 200, "OK");
                         }
                         else if (ResObj.m_nParam == 1)
                         {
-                            this.ReplayPlay(rtspReq, 720, "Exceeded-Transcoding-Usage");
+                            this.ReplyPlay(rtspReq, 720, "Exceeded-Transcoding-Usage");
                         }
                         
                         if (medReq.m_nStreamType == STREAM_TYPE.PLAYBACK)
@@ -1628,7 +1628,7 @@ namespace DllRtspServerMan
                     }
                     else
                     {
-                        this.ReplayError(rtspReq, 701, "Restricted Access");
+                        this.ReplyError(rtspReq, 701, "Restricted Access");
                         this.Close();
                     }
 
@@ -1681,16 +1681,16 @@ namespace DllRtspServerMan
                     {
                         if(ResObj.m_nResCode == RES_CODE.NEED_ADDITIONAL_PW)
                         {
-                            this.ReplayError(rtspReq, 730, "Additional Password Required");
+                            this.ReplyError(rtspReq, 730, "Additional Password Required");
                         }
                         else
                         {
-                            this.ReplayError(rtspReq, 701, "Restricted Access");
+                            this.ReplyError(rtspReq, 701, "Restricted Access");
                         }
                     }
                     else    // 영상은 없지만, DESCRIBE 응답 보내줌
                     {
-                        this.ReplayDescribe(rtspReq, null, null);
+                        this.ReplyDescribe(rtspReq, null, null);
                     }
                     break;
             }
