@@ -915,7 +915,7 @@ namespace DllRtspServerMan
                         for (int i = 0; i < rtpPayloadList.Count; i++)
                         {
                             makeupPacket[iIndex] = 0x24;
-                            makeupPacket[iIndex + 1] = 0x2;
+                            makeupPacket[iIndex + 1] = (byte)MEDIA_STREM_TYPE.PREVIEW;
 
                             byte[] arrLen = BitConverter.GetBytes(rtpPayloadList[i].Length);
                             makeupPacket[iIndex + 2] = arrLen[1];
@@ -967,7 +967,7 @@ namespace DllRtspServerMan
                         for (int i = 0; i < rtpPayloadList.Count; i++)
                         {
                             makeupPacket[iIndex] = 0x24;
-                            makeupPacket[iIndex + 1] = 0x4;
+                            makeupPacket[iIndex + 1] = (byte)MEDIA_STREM_TYPE.PICTURE;
 
                             byte[] arrLen = BitConverter.GetBytes(rtpPayloadList[i].Length);
                             makeupPacket[iIndex + 2] = arrLen[1];
@@ -1015,7 +1015,7 @@ namespace DllRtspServerMan
                         for (int i = 0; i < rtpPayloadList.Count; i++)
                         {
                             makeupPacket[iIndex] = 0x24;
-                            makeupPacket[iIndex + 1] = 0x0;
+                            makeupPacket[iIndex + 1] = (byte)MEDIA_STREM_TYPE.MAIN;
 
                             byte[] arrLen = BitConverter.GetBytes(rtpPayloadList[i].Length);
                             makeupPacket[iIndex + 2] = arrLen[1];
@@ -1085,7 +1085,7 @@ namespace DllRtspServerMan
                     for (int i = 0; i < rtpPayloadList.Count; i++)
                     {
                         makeupPacket[iIndex] = 0x24;
-                        makeupPacket[iIndex + 1] = 0x6;
+                        makeupPacket[iIndex + 1] = (byte)MEDIA_STREM_TYPE.AUDIO;
 
                         byte[] arrLen = BitConverter.GetBytes(rtpPayloadList[i].Length);
                         makeupPacket[iIndex + 2] = arrLen[1];
