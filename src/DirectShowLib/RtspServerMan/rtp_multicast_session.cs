@@ -140,7 +140,7 @@ namespace DllRtspServerMan
 
         public STREAM_TYPE nSessType
         {
-            get { return (STREAM_TYPE)((ushort)m_nSessType); }
+            get { return (STREAM_TYPE)m_nSessType; }
             set { m_nSessType = (UInt32)value; }
         }
 

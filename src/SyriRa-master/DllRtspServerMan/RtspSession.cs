@@ -489,7 +489,7 @@ namespace DllRtspServerMan
 
             for (int i = 3; i < rtspRequest.m_lstPrefix.Count; i++)
             {
-                string prefix = rtspRequest.m_lstPrefix[i] as string;
+                string prefix = rtspRequest.m_lstPrefix[i];
                 if (string.Compare(prefix, "IFrame", true) == 0)
                 {
                     iFrame = true;
@@ -777,7 +777,7 @@ namespace DllRtspServerMan
             VideoFrame _VideoFrame = new VideoFrame();
 
             _VideoFrame.m_nTimeStamp = ((VideoFrame)frame).m_nTimeStamp;
-            _VideoFrame.m_tRecTime = ((VideoFrame)frame).m_tRecTime;
+            _VideoFrame.m_tRecTime = frame.m_tRecTime;
             _VideoFrame.m_nCodecType = CODEC_TYPE.CODEC_JPEG;
             _VideoFrame.m_nFrameType = FRAME_TYPE.I_FRAME;
             _VideoFrame.m_btFrame = btImage;
@@ -850,7 +850,7 @@ namespace DllRtspServerMan
                         bGreaterThanVGA = true;
                     }
 
-                    if (iFrame || (m_bLimitNonKeyFrame && bGreaterThanVGA == true))
+                    if (iFrame || (m_bLimitNonKeyFrame && bGreaterThanVGA))
                     {
                         if (((VideoFrame)_BaseFrame).m_nFrameType != FRAME_TYPE.I_FRAME)
                         {
@@ -861,7 +861,7 @@ namespace DllRtspServerMan
                         }
                     }
 
-                    if (iFrame || (m_bLimitNonKeyFrame && bGreaterThanVGA == true))
+                    if (iFrame || (m_bLimitNonKeyFrame && bGreaterThanVGA))
                     {
                         if (_BaseFrame.m_nCodecType == CODEC_TYPE.CODEC_JPEG && ((VideoFrame)_BaseFrame).m_nFrameType == FRAME_TYPE.I_FRAME)
                         {
@@ -1221,15 +1221,13 @@ namespace DllRtspServerMan
         {
             RequestObj ReqPassObj = new RequestObj(REQ_TYPE.NOTIFY_IS_VALID_URL);
 
-            RtspInfo rtspAuth = new RtspInfo();
-            rtspAuth.cameraUuid = rtspRequest.cameraUID;
-            rtspAuth.videoUID = rtspRequest.profile;
+            RtspInfo rtspInfo = new RtspInfo();
+            rtspInfo.cameraUuid = rtspRequest.cameraUID;
+            rtspInfo.videoUID = rtspRequest.profile;
 
-            ReqPassObj.m_lstData.Add(rtspAuth);
+            ReqPassObj.m_lstData.Add(rtspInfo);
 
-            int result = D_Request(ref ReqPassObj);
-
-            return result;
+            return D_Request(ref ReqPassObj);
         }
 
         bool TryGetSupportSpeed(int reqSpeed, out int supportSpeed)
@@ -1238,7 +1236,7 @@ namespace DllRtspServerMan
 
             if (cameraObj != null && playbackVideoEntity != null)
             {
-                bool bForwardDir = reqSpeed >= 0 ? true : false;
+                bool bForwardDir = reqSpeed >= 0;
 
                 List<int> speedCapList = new List<int>();
 
@@ -1280,9 +1278,8 @@ namespace DllRtspServerMan
                     {
                         if (reqSpeed / speedCap == 1)
                         {
-                            int tmpReqOutOfRangeSpeed = reqSpeed;
                             supportSpeed = speedCap;
-                            LogManager.OutputDebugString(string.Format("[ERROR] Not Support Speed Value, Recommend Support Value [{0} -> {1}]", tmpReqOutOfRangeSpeed, supportSpeed));
+                            LogManager.OutputDebugString(string.Format("[ERROR] Not Support Speed Value, Recommend Support Value [{0} -> {1}]", reqSpeed, supportSpeed));
                             bContainedSpeedCap = true;
                             break;
                         }
@@ -1291,9 +1288,8 @@ namespace DllRtspServerMan
                     // 아무 것도 없는 경우 이동하지 않음.
                     if (!bContainedSpeedCap)
                     {
-                        int tmpReqOutOfRangeSpeed = reqSpeed;
                         supportSpeed = 1;
-                        LogManager.OutputDebugString(string.Format("[ERROR] Not Support Speed Range, Recommend Support Value [{0} -> {1}]", tmpReqOutOfRangeSpeed, supportSpeed));
+                        LogManager.OutputDebugString(string.Format("[ERROR] Not Support Speed Range, Recommend Support Value [{0} -> {1}]", reqSpeed, supportSpeed));
                     }
                 }
 
