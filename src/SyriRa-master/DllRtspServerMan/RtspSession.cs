@@ -37,8 +37,6 @@ namespace DllRtspServerMan
         int nSpeed = 1;
 
         #region E/D Library
-
-        #region E/D Library
         static byte[] hdImageArray = null;
         static byte[] endFrameImageArray = null;
         static byte[] notSupportCodecImageArray = null;
@@ -104,7 +102,6 @@ namespace DllRtspServerMan
         int m_nBitrate;
         byte[] m_btTmpDecFrame;
         byte[] m_btTmpEncFrame;
-        #endregion
         #endregion
 
         CODEC_TYPE m_nVideoCodec;
@@ -237,19 +234,6 @@ namespace DllRtspServerMan
                 {
                     ReplyError(rtspRequest, 401, "Unauthorized");
                     if(rtspRequest.m_sCommand == "PLAY")
-                    {
-                        Req_MediaClose();
-                    }
-                    return;
-                }
-            }
-
-            if (!m_bGetAuthority)
-            {
-                if (!rtspRequest.authInfo || !GetAuthority(rtspRequest))
-                {
-                    ReplyError(rtspRequest, 401, "Unauthorized");
-                    if (rtspRequest.m_sCommand == "PLAY")
                     {
                         Req_MediaClose();
                     }
@@ -1409,7 +1393,6 @@ namespace DllRtspServerMan
             medCtrl.m_nControl = MEDIA_CONTROL.LISTEN_STOP;
             medCtrl.m_nSpeed = 1;
 
-            ReqObj.m_nSessID = m_nSessID;
             ReqObj.m_nSessID = m_nSessID;
             ReqObj.m_lstData.Add(medCtrl);
 
